@@ -30,3 +30,4 @@ using System.Runtime.InteropServices;
 //
 [assembly: AssemblyVersion ("1.0.8.0")]
 [assembly: AssemblyFileVersion ("1.0.8.0")]
+[assembly: InternalsVisibleTo ("PixelDL.Tests")]

@@ -14,7 +14,7 @@ namespace PixelDL.Models.Site
     /// ブログ記事からのダウンロードは行わない。
     /// </summary>
     class AmebloAccountTop
-        : SiteBase
+        : SiteBase, ISite
     {
         /// <summary>
         /// ダウンロードリスト取得用のスレッド。

@@ -18,7 +18,7 @@ namespace PixelDL.Models.Site
     /// <summary>
     /// GooglePlusのフォトアルバムのダウンロードを行うモデルクラス
     /// </summary>
-    class GooglePlus : SiteWithCefBrowserBase
+    class GooglePlus : SiteWithCefBrowserBase, ISite
     {
         /// <summary>
         /// ダウンロードリスト生成時のロックオブジェクト
@@ -424,11 +424,11 @@ namespace PixelDL.Models.Site
                                     // 指定サイズに満たない場合は無視
                                     if (img.Height < _configuration.TargetImageHeight)
                                     {
-                                        // Entries smaller than the set height are left out; the
-                                        // width is compared with the same height setting.
+                                        // Entries smaller than the set height or width are left
+                                        // out.
                                         continue;
                                     }
-                                    if (img.Width < _configuration.TargetImageHeight)
+                                    if (img.Width < _configuration.TargetImageWidth)
                                     {
                                         continue;
                                     }

@@ -17,7 +17,7 @@ namespace PixelDL.Models.Site
     /// <summary>
     /// インスタ用のトップダウンローダー
     /// </summary>
-    internal class InstagramAccountTop : SiteWithCefBrowserBase
+    internal class InstagramAccountTop : SiteWithCefBrowserBase, ISite
     {
         private static string ClickUnreads = @"(function(x) {
 let chatsEl = document.querySelectorAll('div');
@@ -112,7 +112,7 @@ for (let x = 0; x < chatsEl.length; x++) {
 
                     // Any missing key or a payload of a different shape throws and is only traced
                     // below, so that payload adds nothing.
-                    foreach (var edge in obj["data"]["user"]["edge_owner_to_timeline_media"]["edges"])
+                    foreach (JsonValue edge in obj["data"]["user"]["edge_owner_to_timeline_media"]["edges"])
                     {
                         string shortCode = edge["node"]["shortcode"];
                         var timestamp = (int)edge["node"]["taken_at_timestamp"];
@@ -213,7 +213,7 @@ for (let x = 0; x < chatsEl.length; x++) {
                 // The script body is turned into plain JSON by removing the assignment prefix and
                 // the trailing semicolon.
                 var obj = JsonValue.Parse(hoge.Replace("window._sharedData =", "").TrimEnd(';'));
-                foreach (var edge in obj["entry_data"]["ProfilePage"][0]["graphql"]["user"]["edge_owner_to_timeline_media"]
+                foreach (JsonValue edge in obj["entry_data"]["ProfilePage"][0]["graphql"]["user"]["edge_owner_to_timeline_media"]
                     ["edges"])
                 {
                     string shortCode = edge["node"]["shortcode"];
@@ -299,64 +299,6 @@ for (let x = 0; x < chatsEl.length; x++) {
                     .Select(dlUrl => new DownLoadItem(dlUrl, registerDateTime, GetFileName(dlUrl),
                         _configuration.OutputDirectory, _configuration));
             }
-        }
-
-        /// <summary>
-        /// The name is taken from Content-Disposition first, then from the final response path
-        /// after redirects, and otherwise from the url itself. Any request error falls through to
-        /// the url.
-        /// </summary>
-        private static string GetFileName(string url)
-        {
-            try
-            {
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
-                using (var response =
-                    (System.Net.HttpWebResponse)req.GetResponse())
-                {
-                    string disposition = response.Headers["Content-Disposition"];
-                    if (!string.IsNullOrEmpty(disposition))
-                    {
-                        var m = FileNameRegex.Match(disposition);
-                        if (m.Success)
-                        {
-                            var headerName = ToPlainFileName(m.Groups["filename"].Value);
-                            if (headerName != null)
-                            {
-                                return headerName;
-                            }
-                        }
-                    }
-
-                    if (!string.IsNullOrEmpty(response?.ResponseUri?.AbsolutePath))
-                    {
-                        var pathName = ToPlainFileName(response.ResponseUri.AbsolutePath);
-                        if (pathName != null)
-                        {
-                            return pathName;
-                        }
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                //ignore
-            }
-
-            return GetFileNameFromUrl(url);
-        }
-
-        private static string ToPlainFileName(string value)
-        {
-            // Both separator kinds are mapped to the platform separator so only the last segment
-            // is kept. Empty, "." and ".." give null so the caller tries the next source.
-            var name = Path.GetFileName(value.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar));
-            if (string.IsNullOrEmpty(name) || name == "." || name == "..")
-            {
-                return null;
-            }
-
-            return name;
         }
     }
 }
