@@ -202,17 +202,16 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(200, 'Connection established')
         self.end_headers()
         self.close_connection = True
-        connection = self.server.tls.wrap_socket(self.connection, server_side=True)
-        handler = type('TlsHandler', (Handler,), {'scheme': 'https'})
         try:
-            handler(connection, self.client_address, self.server)
+            connection = self.server.tls.wrap_socket(self.connection, server_side=True)
+            type('TlsHandler', (Handler,), {'scheme': 'https'})(connection, self.client_address, self.server)
         except (ssl.SSLError, OSError):
             pass
 
 
 def hosts(data):
     found = set(re.findall(r'https?://([^/:"?]+)', json.dumps(data)))
-    return sorted(found | {'www.instagram.com', 'get.google.com', 'localhost'})
+    return sorted(found | {'ameblo.jp', 'www.instagram.com', 'get.google.com', 'localhost'})
 
 
 def make_certificates(state, names):

@@ -81,7 +81,7 @@ namespace PixelDL.Models.Site
 
             // Image sources and link targets are gathered separately; a URL present in both is
             // queued twice.
-            var images = node.SelectNodes("dd//img/@src")
+            var images = node.SelectNodes("following-sibling::dd[1]//img/@src")
                             ?.Select(n => n.GetAttributeValue("src", null))
                             ?.Where(ContainTargetExtension)
                             ?.Where(n => !string.IsNullOrEmpty(n))
@@ -93,7 +93,7 @@ namespace PixelDL.Models.Site
             {
                 images = new List<DownLoadItem>();
             }
-            var texts = node.SelectNodes(@"dd//a/@href")
+            var texts = node.SelectNodes(@"following-sibling::dd[1]//a/@href")
                             ?.Select(n => n.GetAttributeValue("href", null))
                             ?.Where(ContainTargetExtension)
                             ?.Where(n => !string.IsNullOrEmpty(n))
