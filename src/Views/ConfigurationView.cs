@@ -17,12 +17,12 @@ namespace PixelDL.Views
         internal readonly CheckBox ChkTopMost = new CheckBox { Text = "最前面に表示する", AutoSize = true };
 
         internal readonly CheckBox ChkDateRange = new CheckBox { Text = "期間を指定する", AutoSize = true };
-        internal readonly ComboBox CmbStartYear = CreateComboBox(70);
-        internal readonly ComboBox CmbStartMonth = CreateComboBox(50);
-        internal readonly ComboBox CmbStartDay = CreateComboBox(50);
-        internal readonly ComboBox CmbEndYear = CreateComboBox(70);
-        internal readonly ComboBox CmbEndMonth = CreateComboBox(50);
-        internal readonly ComboBox CmbEndDay = CreateComboBox(50);
+        internal readonly ComboBox CmbStartYear = CreateDateComboBox(70);
+        internal readonly ComboBox CmbStartMonth = CreateDateComboBox(50);
+        internal readonly ComboBox CmbStartDay = CreateDateComboBox(50);
+        internal readonly ComboBox CmbEndYear = CreateDateComboBox(70);
+        internal readonly ComboBox CmbEndMonth = CreateDateComboBox(50);
+        internal readonly ComboBox CmbEndDay = CreateDateComboBox(50);
 
         internal readonly TextBox TxtTargetString = new TextBox { Width = 300 };
         internal readonly TextBox TxtNonTargetString = new TextBox { Width = 300 };
@@ -103,6 +103,16 @@ namespace PixelDL.Views
             ValueMember = "Key",
             Width = width,
         };
+
+        /// <summary>
+        /// 期間のコンボ。期間を指定するまでは無効。
+        /// </summary>
+        private static ComboBox CreateDateComboBox(int width)
+        {
+            var comboBox = CreateComboBox(width);
+            comboBox.Enabled = false;
+            return comboBox;
+        }
 
         private static CheckBox CreateCheckBox(string text) => new CheckBox { Text = text, AutoSize = true };
     }
