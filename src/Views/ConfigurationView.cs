@@ -56,9 +56,9 @@ namespace PixelDL.Views
         {
             this.Text = "設定";
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.StartPosition = FormStartPosition.CenterParent;
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.AutoScroll = true;
-            this.ClientSize = new Size(560, 640);
+            this.ClientSize = new Size(680, 640);
 
             this.AddRow("出力先", this.TxtOutputDirectory, this.BtnOutputDirectory);
             this.AddRow("最大ダウンロード数", this.NudMaxDownloadCount);

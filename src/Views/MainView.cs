@@ -23,7 +23,7 @@ namespace PixelDL.Views
         internal readonly TextBox TxtUrl = new TextBox { Width = 360 };
         internal readonly Button BtnDownload = new Button { Text = "ダウンロード", AutoSize = true };
         internal readonly Button BtnStop = new Button { Text = "停止", AutoSize = true };
-        internal readonly Button BtnConfiguration = new Button { Image = Properties.Resources.Menu, Width = 28, Height = 28 };
+        internal readonly Button BtnConfiguration = new Button { Image = Properties.Resources.Menu, Text = "設定", TextImageRelation = TextImageRelation.ImageBeforeText, AutoSize = true };
         internal readonly ProgressBar PrgDownload = new ProgressBar { Width = 300 };
         internal readonly Label LblProgress = new Label { Text = "0 / 0", AutoSize = true };
         internal readonly Label LblStatus = new Label { AutoSize = true };
