@@ -29,17 +29,23 @@ namespace PixelDL.Tests
         }
 
         /// <summary>
-        /// Hands a lazily loaded body to the site's request handler, as the browser does, until the
-        /// site has read its first page and takes it.
+        /// Once the first page is listed, hands a lazily loaded body to the site's request handler,
+        /// as the browser does, until the site has read its first page and takes it.
         /// </summary>
-        private void RaiseLazyLoadedData(ISite site, string json)
+        private void AssertLazilyLoadedDataIsAdded(ISite site, string target, int firstPageCount, string json, string file)
         {
-            var before = site.TotalCount;
-            WaitUntil(() =>
+            using (site)
             {
-                this._browser.RequestHandler.OnResourceLoadComplete("https://lazy.load/", Encoding.UTF8.GetBytes(json));
-                return site.TotalCount > before;
-            });
+                site.Download(target);
+                WaitUntil(() => site.TotalCount == firstPageCount);
+                WaitUntil(() =>
+                {
+                    this._browser.RequestHandler.OnResourceLoadComplete("https://lazy.load/", Encoding.UTF8.GetBytes(json));
+                    return site.TotalCount > firstPageCount;
+                });
+                WaitForEnd(site);
+            }
+            Assert.That(this.SavedFiles(), Does.Contain(file).And.Length.EqualTo(firstPageCount + 1));
         }
 
         [Test]
@@ -58,15 +64,9 @@ namespace PixelDL.Tests
         [Test]
         public void GooglePlusAddsLazilyLoadedAlbums()
         {
-            using (var site = new GooglePlus(this.CreateConfiguration(), this._browser))
-            {
-                site.Download(GoogleAlbumArchive);
-                WaitUntil(() => site.TotalCount == 4);
-                this.RaiseLazyLoadedData(site, "[{\"data\":[[[\"998877665544\"]],[[\"https://lh3.googleusercontent.com/album/autumn-1.png\","
-                    + "{\"1\":[[\"autumn\",\"2024-03-10\",null,null,null,null,null,null,null]]}]]]}]");
-                WaitForEnd(site);
-            }
-            Assert.That(this.SavedFiles(), Does.Contain("autumn-1.png").And.Length.EqualTo(5));
+            this.AssertLazilyLoadedDataIsAdded(new GooglePlus(this.CreateConfiguration(), this._browser), GoogleAlbumArchive, 4,
+                "[{\"data\":[[[\"998877665544\"]],[[\"https://lh3.googleusercontent.com/album/autumn-1.png\","
+                + "{\"1\":[[\"autumn\",\"2024-03-10\",null,null,null,null,null,null,null]]}]]]}]", "autumn-1.png");
         }
 
         [Test]
@@ -99,15 +99,9 @@ namespace PixelDL.Tests
         [Test]
         public void InstagramAccountAddsLazilyLoadedPosts()
         {
-            using (var site = new InstagramAccountTop(this.CreateConfiguration(), this._browser))
-            {
-                site.Download("https://www.instagram.com/someone");
-                WaitUntil(() => site.TotalCount == 3);
-                this.RaiseLazyLoadedData(site, "{\"data\":{\"user\":{\"edge_owner_to_timeline_media\":{\"edges\":["
-                    + "{\"node\":{\"shortcode\":\"post3\",\"taken_at_timestamp\":1715731200}}]}}}}");
-                WaitForEnd(site);
-            }
-            Assert.That(this.SavedFiles(), Does.Contain("post-3.png").And.Length.EqualTo(4));
+            this.AssertLazilyLoadedDataIsAdded(new InstagramAccountTop(this.CreateConfiguration(), this._browser),
+                "https://www.instagram.com/someone", 3, "{\"data\":{\"user\":{\"edge_owner_to_timeline_media\":{\"edges\":["
+                + "{\"node\":{\"shortcode\":\"post3\",\"taken_at_timestamp\":1715731200}}]}}}}", "post-3.png");
         }
 
         [Test]
@@ -124,15 +118,9 @@ namespace PixelDL.Tests
         [Test]
         public void InstagramSearchAddsLazilyLoadedPosts()
         {
-            using (var site = new InstagramSearchKeyword(this.CreateConfiguration(), this._browser))
-            {
-                site.Download("cat");
-                WaitUntil(() => site.TotalCount == 2);
-                this.RaiseLazyLoadedData(site, "{\"data\":{\"hashtag\":{\"edge_hashtag_to_media\":{\"edges\":["
-                    + "{\"node\":{\"shortcode\":\"post1\",\"taken_at_timestamp\":1716163200}}]}}}}");
-                WaitForEnd(site);
-            }
-            Assert.That(this.SavedFiles(), Does.Contain("sunset.png").And.Length.EqualTo(3));
+            this.AssertLazilyLoadedDataIsAdded(new InstagramSearchKeyword(this.CreateConfiguration(), this._browser), "cat", 2,
+                "{\"data\":{\"hashtag\":{\"edge_hashtag_to_media\":{\"edges\":["
+                + "{\"node\":{\"shortcode\":\"post1\",\"taken_at_timestamp\":1716163200}}]}}}}", "sunset.png");
         }
 
         [Test]
