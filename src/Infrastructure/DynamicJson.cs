@@ -1,4 +1,3 @@
-using System;
 using System.Dynamic;
 using System.Json;
 using System.Linq;
@@ -63,17 +62,13 @@ namespace PixelDL.Infrastructure
             return true;
         }
 
+        /// <summary>
+        /// 配列を object[] (dynamic[]) に変換する
+        /// </summary>
         public override bool TryConvert(ConvertBinder binder, out object result)
         {
-            result = null;
-            if (binder.Type == typeof(object[]) && this._value is JsonArray array)
-            {
-                result = array.Select(Wrap).ToArray();
-            }
-            else if (binder.Type == typeof(string))
-            {
-                result = this._value.ToString();
-            }
+            var array = this._value as JsonArray;
+            result = binder.Type == typeof(object[]) && array != null ? array.Select(Wrap).ToArray() : null;
             return result != null;
         }
     }

@@ -149,7 +149,8 @@ namespace PixelDL.Models.Site
         private bool IsTargetItem(IDownLoadItem item)
         {
             var fileName = item.SaveFileName ?? string.Empty;
-            if (!this.TargetExtensions.Any(ext => Path.GetExtension(fileName).Equals(ext, StringComparison.OrdinalIgnoreCase)))
+            var extension = Path.GetExtension(fileName);
+            if (!this.TargetExtensions.Any(ext => extension.Equals(ext, StringComparison.OrdinalIgnoreCase)))
             {
                 return false;
             }
