@@ -70,6 +70,7 @@ namespace PixelDL.Models
                             if (this.IsNeedDeleteFile(img))
                             {
                                 Logger.Info("画像サイズが規定に満たないため削除します。URL:" + this.DownLoadUrl);
+                                this.Status = Enums.Status.Ended;
                                 return;
                             }
                         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Threading;
 using NUnit.Framework;
 using PixelDL.Entity;
 using PixelDL.Enums;
@@ -30,18 +31,22 @@ namespace PixelDL.Tests
         }
 
         [Test]
-        public void Open2ChannelSavesImagesAndLinkedImages()
+        public void Open2ChannelSavesImagesAndLinkedImagesWithOrWithoutAReadableDate()
         {
             using (var site = new Open2Channel(this.CreateConfiguration()))
             {
                 site.Download(Open2ChannelUrl);
                 WaitForEnd(site);
             }
-            Assert.That(this.SavedFiles(), Is.EqualTo(new[] { "open-a.png", "open-b.png" }));
+            Assert.That(this.SavedFiles(), Is.EqualTo(new[] { "open-a.png", "open-b.png", "open-c.png" }));
         }
 
+        /// <summary>
+        /// The months of the range are read before the listing timer's first quiet period ends, and
+        /// one image address has no query string.
+        /// </summary>
         [Test]
-        public void AmebloSavesTheMonthsImagesAndEndsThroughTheListingTimer()
+        public void AmebloSavesTheMonthsImagesAndEndsOnceTheRangeIsRead()
         {
             var configuration = this.CreateConfiguration();
             configuration.UseDateRange = true;
@@ -50,9 +55,21 @@ namespace PixelDL.Tests
             using (var site = new AmebloAccountTop(configuration))
             {
                 site.Download("https://ameblo.jp/someone/entry-1.html");
-                WaitForEnd(site);
+                WaitForEnd(site, 8);
             }
-            Assert.That(this.SavedFiles(), Is.EqualTo(new[] { "flower.png", "spring.png" }));
+            Assert.That(this.SavedFiles(), Is.EqualTo(new[] { "flower.png", "leaf.png", "spring.png" }));
+        }
+
+        [TestCase("https://hayabusa.open2ch.net/test/read.cgi/news/404/")]
+        [TestCase("https://ameblo.jp/nobody")]
+        public void APageThatCannotBeReadEndsInError(string url)
+        {
+            using (ISite site = url.Contains("ameblo") ? (ISite)new AmebloAccountTop(this.CreateConfiguration()) : new Open2Channel(this.CreateConfiguration()))
+            {
+                site.Download(url);
+                WaitUntil(() => site.Status == Status.Error, 10);
+                Assert.That(site.Status, Is.EqualTo(Status.Error));
+            }
         }
 
         [Test]
@@ -61,7 +78,11 @@ namespace PixelDL.Tests
             using (var site = new AmebloAccountTop(this.CreateConfiguration()))
             {
                 site.Download("https://ameblo.jp/someone");
+                Thread.Sleep(300);
                 site.StopDownload();
+                Assert.That(site.Status, Is.EqualTo(Status.Ended));
+                // The aborted list thread leaves the status as the stop set it.
+                Thread.Sleep(1000);
                 Assert.That(site.Status, Is.EqualTo(Status.Ended));
             }
         }
@@ -145,8 +166,10 @@ namespace PixelDL.Tests
             configuration.TargetImageHeight = height;
             Directory.CreateDirectory(this.OutputDirectory);
 
-            new DownloadedItem("a.png", null, CreateImage(100, 100), configuration).Save();
+            var item = new DownloadedItem("a.png", null, CreateImage(100, 100), configuration);
+            item.Save();
 
+            Assert.That(item.Status, Is.EqualTo(Status.Ended));
             Assert.That(this.SavedFiles(), Has.Length.EqualTo(saved ? 1 : 0));
         }
     }

@@ -48,9 +48,9 @@ namespace PixelDL.Tests
             }
         }
 
-        internal static void WaitForEnd(ISite site)
+        internal static void WaitForEnd(ISite site, int seconds = 60)
         {
-            WaitUntil(() => site.Status == Status.Ended);
+            WaitUntil(() => site.Status == Status.Ended, seconds);
             Assert.That(site.Status, Is.EqualTo(Status.Ended));
             Assert.That(site.DownloadedCount, Is.EqualTo(site.TotalCount));
         }

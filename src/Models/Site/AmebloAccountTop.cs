@@ -87,53 +87,65 @@ namespace PixelDL.Models.Site
             var currentDate = _configuration.UseDateRange ? _configuration.EndDateRange.GetDateTime() : DateTime.Now;
             // 終了月。未設定の場合は最古の年月。
             var endDate = _configuration.UseDateRange ? _configuration.StartDateRange.GetDateTime() : new DateTime(1990, 12, 31);
-            // One client is reused for every month the loop walks backwards through.
-            using (var wc = new WebClient())
+            // A month page that cannot be read, or an image address without a date folder, ends the
+            // list with the Error status; a stop, which aborts this thread, is not an error.
+            try
             {
-                wc.Encoding = Encoding.UTF8;
-
-                // ダウンロードリストが取得終了するか、設定した範囲の画像リストアップが完了するまで繰り返す。
-                do
+                // One client is reused for every month the loop walks backwards through.
+                using (var wc = new WebClient())
                 {
-                    // url の - 以降は "/imagelist-yyyyMM.html" で月が変わるとリンク先がかわる。
-                    var targetHtml = wc.DownloadString($"{targetUrl}/imagelist-{currentDate:yyyyMM}.html");
-                    var doc = new HtmlDocument();
-                    doc.LoadHtml(targetHtml);
-                    // リストに含まれている画像Urlをダウンロードリストに記憶する。
-                    var imgElements = doc.DocumentNode.SelectNodes("//li//noscript/img");
-                    // SelectNodes returns null when a month has no images, so an empty month is
-                    // skipped and the loop moves on.
-                    if (imgElements != null)
+                    wc.Encoding = Encoding.UTF8;
+
+                    // ダウンロードリストが取得終了するか、設定した範囲の画像リストアップが完了するまで繰り返す。
+                    do
                     {
-                        foreach (var liImgElm in imgElements)
+                        // url の - 以降は "/imagelist-yyyyMM.html" で月が変わるとリンク先がかわる。
+                        var targetHtml = wc.DownloadString($"{targetUrl}/imagelist-{currentDate:yyyyMM}.html");
+                        var doc = new HtmlDocument();
+                        doc.LoadHtml(targetHtml);
+                        // リストに含まれている画像Urlをダウンロードリストに記憶する。
+                        var imgElements = doc.DocumentNode.SelectNodes("//li//noscript/img");
+                        // SelectNodes returns null when a month has no images, so an empty month is
+                        // skipped and the loop moves on.
+                        if (imgElements != null)
                         {
-                            string photo_name = liImgElm.GetAttributeValue("alt", null);
-                            string image_src = liImgElm.GetAttributeValue("src", null);
+                            foreach (var liImgElm in imgElements)
+                            {
+                                string photo_name = liImgElm.GetAttributeValue("alt", null);
+                                string image_src = liImgElm.GetAttributeValue("src", null);
 
-                            // The second path segment of the image address must be a date folder
-                            // like "20180305/"; otherwise ParseExact throws and ends the whole
-                            // list thread.
-                            Uri VA_uri_obj = new Uri(image_src);
-                            string photo_ext = Path.GetExtension(VA_uri_obj.LocalPath);
-                            // Drops the query string so the stored address points at the image
-                            // itself.
-                            string imgurl = VA_uri_obj.AbsoluteUri.Replace(VA_uri_obj.Query, "");
-                            string photo_date = VA_uri_obj.Segments[2];
+                                // The second path segment of the image address must be a date folder
+                                // like "20180305/"; otherwise ParseExact throws and the list ends in
+                                // Error.
+                                Uri VA_uri_obj = new Uri(image_src);
+                                string photo_ext = Path.GetExtension(VA_uri_obj.LocalPath);
+                                // Drops the query string, when there is one, so the stored address
+                                // points at the image itself.
+                                string imgurl = VA_uri_obj.Query.Length == 0 ? VA_uri_obj.AbsoluteUri : VA_uri_obj.AbsoluteUri.Replace(VA_uri_obj.Query, "");
+                                string photo_date = VA_uri_obj.Segments[2];
 
-                            AddDownloadItem(
-                                new DownLoadItem(
-                                    imgurl,
-                                    DateTime.ParseExact(photo_date, "yyyyMMdd/", null),
-                                    photo_name + photo_ext,
-                                    _configuration.OutputDirectory,
-                                    _configuration)
-                                );
+                                AddDownloadItem(
+                                    new DownLoadItem(
+                                        imgurl,
+                                        DateTime.ParseExact(photo_date, "yyyyMMdd/", null),
+                                        photo_name + photo_ext,
+                                        _configuration.OutputDirectory,
+                                        _configuration)
+                                    );
+                            }
                         }
-                    }
 
-                    // ダウンロード対象の月を変更する
-                    currentDate = currentDate.AddMonths(-1);
-                } while (Status != Enums.Status.Ended && (endDate < currentDate) && !_isDownloadItemListuped);
+                        // ダウンロード対象の月を変更する
+                        currentDate = currentDate.AddMonths(-1);
+                    } while (Status != Enums.Status.Ended && (endDate < currentDate) && !_isDownloadItemListuped);
+                }
+                // 対象の月をすべて読み込んだのでリストアップ終了
+                _isDownloadItemListuped = true;
+            }
+            catch (Exception ex) when ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
+            {
+                Logger.Error(ex);
+                this.Status = Enums.Status.Error;
             }
         }
 

@@ -84,8 +84,7 @@ namespace PixelDL.Models.Site
             {
                 return null;
             }
-            // Unlike Open2Channel, an unparsable date is logged and treated as absent rather than
-            // aborting the page.
+            // An unparsable date is logged and treated as absent rather than aborting the page.
             try
             {
                 return DateTime.ParseExact(DateRegex.Match(title).Value, "yyyy/MM/dd", null);

@@ -41,19 +41,28 @@ namespace PixelDL.Models.Site
                 using (var client = new WebClient())
                 {
                     client.Encoding = Encoding.UTF8;
-                    // Parsing runs in a continuation, so Download returns before items are added,
-                    // and exceptions raised there never reach the catch below.
+                    // Parsing runs in a continuation, so Download returns before items are added;
+                    // exceptions raised there never reach the catch below and set Error in the
+                    // continuation itself.
                     client.DownloadStringTaskAsync(url).ContinueWith(context =>
                     {
-                        var doc = new HtmlDocument();
-                        doc.LoadHtml(context.Result);
-                        var itemList = doc.DocumentNode.SelectNodes(@"//dl/dt").Select(CreateDownLoadItem).SelectMany(i => i);
-                        foreach (var item in itemList)
+                        try
                         {
-                            AddDownloadItem(item);
+                            var doc = new HtmlDocument();
+                            doc.LoadHtml(context.Result);
+                            var itemList = doc.DocumentNode.SelectNodes(@"//dl/dt").Select(CreateDownLoadItem).SelectMany(i => i);
+                            foreach (var item in itemList)
+                            {
+                                AddDownloadItem(item);
+                            }
+                            // Set only after every item from the page has been added.
+                            this._isDownloadItemListuped = true;
                         }
-                        // Set only after every item from the page has been added.
-                        this._isDownloadItemListuped = true;
+                        catch (Exception ex)
+                        {
+                            Logger.Error(ex);
+                            this.Status = Enums.Status.Error;
+                        }
                     });
 
                 }
@@ -115,9 +124,17 @@ namespace PixelDL.Models.Site
                 return null;
             }
 
-            // Throws FormatException when no date is found or its parts are not zero-padded, e.g.
-            // "2023/1/5".
-            return DateTime.ParseExact(DateRegex.Match(title).Value, "yyyy/MM/dd", null);
+            // As in FiveChannel, a post with no date or with parts that are not zero-padded, e.g.
+            // "2023/1/5", is logged and treated as having no date rather than aborting the page.
+            try
+            {
+                return DateTime.ParseExact(DateRegex.Match(title).Value, "yyyy/MM/dd", null);
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex);
+                return null;
+            }
         }
 
         private bool ContainTargetExtension(string line)
