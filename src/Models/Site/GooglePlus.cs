@@ -218,9 +218,10 @@ namespace PixelDL.Models.Site
                             }
                         }
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
                         // データが取れないよろしくないデータは取り込まない
+                        Logger.Trace(ex);
                     }
                     finally
                     {
@@ -295,12 +296,12 @@ namespace PixelDL.Models.Site
                 }
                 else if(splitedDateString[1] > 12)
                 {
-                    return new DateTime(splitedDateString[2] > 1000 ? splitedDateString[2] : splitedDateString[2] < 50 ? splitedDateString[2] + 2000 : splitedDateString[2] + 1000, splitedDateString[0], splitedDateString[1]);
+                    return new DateTime(splitedDateString[2] > 1000 ? splitedDateString[2] : splitedDateString[2] < 50 ? splitedDateString[2] + 2000 : splitedDateString[2] + 1900, splitedDateString[0], splitedDateString[1]);
                 }
                 else
                 {
-                    // Two-digit years of 50 or more get 1000 added, so "5/4/80" gives year 1080.
-                    return new DateTime(splitedDateString[2] < 50 ? splitedDateString[2] + 2000 : splitedDateString[2] + 1000, splitedDateString[1], splitedDateString[0]);
+                    // Two-digit years of 50 or more get 1900 added, so "5/4/80" gives year 1980.
+                    return new DateTime(splitedDateString[2] < 50 ? splitedDateString[2] + 2000 : splitedDateString[2] + 1900, splitedDateString[1], splitedDateString[0]);
                 }
             }
             catch (Exception ex)
@@ -413,7 +414,7 @@ namespace PixelDL.Models.Site
                     {
                         foreach (var ent in zipArchive.Entries)
                         {
-                            var st = ent.Open();
+                            using (var st = ent.Open())
                             using (var itemMem = new MemoryStream())
                             {
                                 st.CopyTo(itemMem);

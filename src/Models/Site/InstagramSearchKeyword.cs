@@ -154,7 +154,7 @@ for (let x = 0; x < chatsEl.length; x++) {
             // ブラウザを開いてアクセス
             try
             {
-                string url = "https://www.instagram.com/explore/tags/" + keyWord;
+                string url = "https://www.instagram.com/explore/tags/" + Uri.EscapeDataString(keyWord);
 
                 CefBrowser.Load(url);
 
