@@ -117,12 +117,12 @@ namespace PixelDL.Models.Site
                                 // The second path segment of the image address must be a date folder
                                 // like "20180305/"; otherwise ParseExact throws and the list ends in
                                 // Error.
-                                Uri VA_uri_obj = new Uri(image_src);
-                                string photo_ext = Path.GetExtension(VA_uri_obj.LocalPath);
+                                Uri imageUri = new Uri(image_src);
+                                string photo_ext = Path.GetExtension(imageUri.LocalPath);
                                 // Drops the query string, when there is one, so the stored address
                                 // points at the image itself.
-                                string imgurl = VA_uri_obj.Query.Length == 0 ? VA_uri_obj.AbsoluteUri : VA_uri_obj.AbsoluteUri.Replace(VA_uri_obj.Query, "");
-                                string photo_date = VA_uri_obj.Segments[2];
+                                string imgurl = imageUri.Query.Length == 0 ? imageUri.AbsoluteUri : imageUri.AbsoluteUri.Replace(imageUri.Query, "");
+                                string photo_date = imageUri.Segments[2];
 
                                 AddDownloadItem(
                                     new DownLoadItem(

@@ -205,9 +205,9 @@ namespace PixelDL.Models.Site
                                 var targetHtmlDetail = wc.DownloadString(url);
                                 var docDetail = new HtmlDocument();
                                 docDetail.LoadHtml(targetHtmlDetail);
-                                var tmpElement = docDetail.DocumentNode.SelectNodes("//script").Where(i => i.InnerHtml.StartsWith(@"AF_initDataCallback")).Last();
+                                var dataScriptElement = docDetail.DocumentNode.SelectNodes("//script").Where(i => i.InnerHtml.StartsWith(@"AF_initDataCallback")).Last();
 
-                                string htmlDetail = tmpElement.InnerHtml;
+                                string htmlDetail = dataScriptElement.InnerHtml;
                                 int indexDetailStart = htmlDetail.IndexOf("data:function(){return ");
                                 // Strips the JavaScript wrapper so only the JSON literal remains;
                                 // trimming ')', ';' and '}' removes the closing of the function
@@ -254,9 +254,7 @@ namespace PixelDL.Models.Site
             {
                 var value = detail[1];
                 var name = GetFileName(value);
-                var dledItem = new DownLoadItem(value, imageDatetime, name, _configuration.OutputDirectory, _configuration);
-
-                AddDownloadItem(dledItem);
+                AddDownloadItem(new DownLoadItem(value, imageDatetime, name, _configuration.OutputDirectory, _configuration));
             }
         }
 
@@ -276,32 +274,32 @@ namespace PixelDL.Models.Site
                 {
                     return parsedDateTime;
                 }
-                var splitedDateString = dateString
+                var dateParts = dateString
                     .Split(new char[] { ':', '/', '-', ' ' })
                     .Select(i => int.Parse(i))
                     .ToArray();
-                if (splitedDateString.Length < 3)
+                if (dateParts.Length < 3)
                 {
                     return null;
                 }
                 // A year over 1900 decides the field order: first means year-month-day, last means
                 // day-month-year.
-                if (splitedDateString[0] > 1900)
+                if (dateParts[0] > 1900)
                 {
-                    return new DateTime(splitedDateString[0], splitedDateString[1], splitedDateString[2]);
+                    return new DateTime(dateParts[0], dateParts[1], dateParts[2]);
                 }
-                else if (splitedDateString[2] > 1900)
+                else if (dateParts[2] > 1900)
                 {
-                    return new DateTime(splitedDateString[2], splitedDateString[1], splitedDateString[0]);
+                    return new DateTime(dateParts[2], dateParts[1], dateParts[0]);
                 }
-                else if(splitedDateString[1] > 12)
+                else if(dateParts[1] > 12)
                 {
-                    return new DateTime(splitedDateString[2] > 1000 ? splitedDateString[2] : splitedDateString[2] < 50 ? splitedDateString[2] + 2000 : splitedDateString[2] + 1900, splitedDateString[0], splitedDateString[1]);
+                    return new DateTime(dateParts[2] > 1000 ? dateParts[2] : dateParts[2] < 50 ? dateParts[2] + 2000 : dateParts[2] + 1900, dateParts[0], dateParts[1]);
                 }
                 else
                 {
                     // Two-digit years of 50 or more get 1900 added, so "5/4/80" gives year 1980.
-                    return new DateTime(splitedDateString[2] < 50 ? splitedDateString[2] + 2000 : splitedDateString[2] + 1900, splitedDateString[1], splitedDateString[0]);
+                    return new DateTime(dateParts[2] < 50 ? dateParts[2] + 2000 : dateParts[2] + 1900, dateParts[1], dateParts[0]);
                 }
             }
             catch (Exception ex)
@@ -333,13 +331,13 @@ namespace PixelDL.Models.Site
 
             // Leaves only the account id by removing either known prefix and anything after the
             // next slash.
-            var indexOfSlash = url
+            var accountId = url
                 .Replace("https://plus.google.com/", "")
                 .Replace("https://get.google.com/u/0/albumarchive/", "");
-            int i = indexOfSlash.IndexOf('/');
+            int i = accountId.IndexOf('/');
             if (i > 0)
             {
-                indexOfSlash = indexOfSlash.Substring(0, i);
+                accountId = accountId.Substring(0, i);
             }
 
             // フォトアルバムTOPからのダウンロードリストを読み込む
@@ -349,7 +347,7 @@ namespace PixelDL.Models.Site
             {
                 // Pages always go to the posts photo album of that id; its load triggers
                 // LoadImageList.
-                CefBrowser.Load($"https://get.google.com/u/0/albumarchive/{indexOfSlash}/albums/photos-from-posts");
+                CefBrowser.Load($"https://get.google.com/u/0/albumarchive/{accountId}/albums/photos-from-posts");
 
                 // ダウンロードリストのアップ終了を待つタイマーを開始する
                 StartDownloadListuppedTimer(10, 5);
@@ -382,9 +380,9 @@ namespace PixelDL.Models.Site
                 var filteredElements = scriptElements.Where(i => i.InnerHtml.StartsWith(@"AF_initDataCallback"));
                 // The last AF_initDataCallback script holds the album list; if none exist, Last
                 // throws and the status becomes Error.
-                var tmpElement = filteredElements.Last();
+                var dataScriptElement = filteredElements.Last();
 
-                string htmlBody = tmpElement.InnerHtml;
+                string htmlBody = dataScriptElement.InnerHtml;
                 int startIndex = htmlBody.IndexOf("data:function(){return ");
                 string jsonString = htmlBody.Substring(startIndex + "data:function(){return ".Length).Trim(')', ';', '}');
 

@@ -119,7 +119,7 @@ for (let x = 0; x < chatsEl.length; x++) {
 
                         // taken_at_timestamp is in seconds, so a value of 86400 becomes 1970-01-02
                         // 00:00.
-                        DateTime EpochTimesatmp = UNIX_EPOCH.AddSeconds(timestamp);
+                        DateTime takenDateTime = UNIX_EPOCH.AddSeconds(timestamp);
 
                         // Each post gets up to 5 attempts with a 1-second pause after every
                         // failure, so a post that keeps failing costs about 5 seconds and is then
@@ -130,7 +130,7 @@ for (let x = 0; x < chatsEl.length; x++) {
                             try
                             {
                                 AddDownloadItem(AnalyzeDownloadItem("https://www.instagram.com/p/" + shortCode,
-                                    EpochTimesatmp));
+                                    takenDateTime));
                                 break;
                             }
                             catch (Exception ex)
@@ -168,14 +168,14 @@ for (let x = 0; x < chatsEl.length; x++) {
             }
 
             //ユーザページ以外は弾く
-            var uIdex = url.IndexOf(@"instagram.com/");
-            if (uIdex == -1)
+            var indexOfInstagram = url.IndexOf(@"instagram.com/");
+            if (indexOfInstagram == -1)
             {
                 throw new ApplicationException("選択されているサイトをご確認下さい。");
             }
 
-            var userSerchAfterIndex = url.IndexOf('/', uIdex + @"instagram.com/".Length);
-            url = userSerchAfterIndex == -1 ? url : url.Substring(0, userSerchAfterIndex);
+            var indexOfSlash = url.IndexOf('/', indexOfInstagram + @"instagram.com/".Length);
+            url = indexOfSlash == -1 ? url : url.Substring(0, indexOfSlash);
 
             //ダウンロード中にする
             Status = Status.Downloading;
@@ -207,19 +207,19 @@ for (let x = 0; x < chatsEl.length; x++) {
                 StopDownloadListuppedTimer();
                 HtmlDocument doc = new HtmlDocument();
                 doc.LoadHtml(html);
-                string hoge = doc.DocumentNode.SelectNodes("html/body/script")
+                string sharedDataScript = doc.DocumentNode.SelectNodes("html/body/script")
                     .FirstOrDefault(i => i.Attributes.FirstOrDefault(x => x.Name == "type") != null).InnerHtml;
 
                 // The script body is turned into plain JSON by removing the assignment prefix and
                 // the trailing semicolon.
-                var obj = JsonValue.Parse(hoge.Replace("window._sharedData =", "").TrimEnd(';'));
+                var obj = JsonValue.Parse(sharedDataScript.Replace("window._sharedData =", "").TrimEnd(';'));
                 foreach (JsonValue edge in obj["entry_data"]["ProfilePage"][0]["graphql"]["user"]["edge_owner_to_timeline_media"]
                     ["edges"])
                 {
                     string shortCode = edge["node"]["shortcode"];
                     var timestamp = (int)edge["node"]["taken_at_timestamp"];
 
-                    DateTime EpochTimesatmp = UNIX_EPOCH.AddSeconds(timestamp);
+                    DateTime takenDateTime = UNIX_EPOCH.AddSeconds(timestamp);
 
                     int errCount = 0;
                     do
@@ -227,7 +227,7 @@ for (let x = 0; x < chatsEl.length; x++) {
                         try
                         {
                             AddDownloadItem(
-                                AnalyzeDownloadItem("https://www.instagram.com/p/" + shortCode, EpochTimesatmp));
+                                AnalyzeDownloadItem("https://www.instagram.com/p/" + shortCode, takenDateTime));
                             break;
                         }
                         catch (Exception ex)
@@ -276,10 +276,10 @@ for (let x = 0; x < chatsEl.length; x++) {
 
                 HtmlDocument doc = new HtmlDocument();
                 doc.LoadHtml(htmlString);
-                string hoge = doc.DocumentNode.SelectNodes("html/body/script")
+                string sharedDataScript = doc.DocumentNode.SelectNodes("html/body/script")
                     .FirstOrDefault(i => i.Attributes.FirstOrDefault(x => x.Name == "type") != null).InnerHtml;
 
-                dynamic root = DynamicJson.Parse(hoge.Replace("window._sharedData =", "").TrimEnd(';'));
+                dynamic root = DynamicJson.Parse(sharedDataScript.Replace("window._sharedData =", "").TrimEnd(';'));
 
                 dynamic postData = root.entry_data.PostPage[0].graphql["shortcode_media"];
 

@@ -126,7 +126,7 @@ for (let x = 0; x < chatsEl.length; x++) {
                     JsonValue json = JsonValue.Parse(jsonString);
                     foreach (JsonValue node in json["data"]["hashtag"]["edge_hashtag_to_media"]["edges"])
                     {
-                        AnalyzedNode(node);
+                        AnalyzeNode(node);
                     }
                 }
             }
@@ -190,12 +190,12 @@ for (let x = 0; x < chatsEl.length; x++) {
                 // analysed twice.
                 foreach (JsonValue node in json["entry_data"]["TagPage"][0]["graphql"]["hashtag"]["edge_hashtag_to_top_posts"]["edges"])
                 {
-                    AnalyzedNode(node);
+                    AnalyzeNode(node);
                 }
 
                 foreach (JsonValue node in json["entry_data"]["TagPage"][0]["graphql"]["hashtag"]["edge_hashtag_to_media"]["edges"])
                 {
-                    AnalyzedNode(node);
+                    AnalyzeNode(node);
                 }
             }
             finally
@@ -209,7 +209,7 @@ for (let x = 0; x < chatsEl.length; x++) {
             }
         }
 
-        private void AnalyzedNode(JsonValue node)
+        private void AnalyzeNode(JsonValue node)
         {
             // 日時
             string imageShortcode = node["node"]["shortcode"];
@@ -260,23 +260,23 @@ for (let x = 0; x < chatsEl.length; x++) {
                 HtmlDocument htmlDocument = new HtmlDocument();
                 htmlDocument.LoadHtml(html);
 
-                var nodeScript = htmlDocument.DocumentNode.SelectNodes("html/body/script")?.FirstOrDefault(i => i.Attributes.FirstOrDefault(x => x.Name == "type") != null)?.InnerHtml;
+                var sharedDataScript = htmlDocument.DocumentNode.SelectNodes("html/body/script")?.FirstOrDefault(i => i.Attributes.FirstOrDefault(x => x.Name == "type") != null)?.InnerHtml;
                 // A page with no script tag that has a type attribute yields null instead of
                 // throwing, so no retry happens.
-                if (nodeScript == null)
+                if (sharedDataScript == null)
                 {
                     return null;
                 }
 
-                var json = DynamicJson.Parse(nodeScript.Replace("window._sharedData =", "").TrimEnd(';'));
-                var graphql = json.entry_data.PostPage[0].graphql["shortcode_media"];
+                var json = DynamicJson.Parse(sharedDataScript.Replace("window._sharedData =", "").TrimEnd(';'));
+                var postData = json.entry_data.PostPage[0].graphql["shortcode_media"];
                 // A post with several images lists them under edge_sidecar_to_children, and each
                 // child's display_url is used. Otherwise the post's own display_url is used.
-                if (graphql.IsDefined("edge_sidecar_to_children"))
+                if (postData.IsDefined("edge_sidecar_to_children"))
                 {
                     // Select is lazy, so GetFileName and its HTTP request run for each image only
                     // when the returned sequence is enumerated.
-                    return ((dynamic[])graphql["edge_sidecar_to_children"]["edges"])
+                    return ((dynamic[])postData["edge_sidecar_to_children"]["edges"])
                         .Select(i => i.node.display_url as string)
                         .Select(dlUrl => new DownLoadItem(
                             dlUrl,
@@ -288,9 +288,9 @@ for (let x = 0; x < chatsEl.length; x++) {
                 else
                 {
                     return new IDownLoadItem[] { new DownLoadItem(
-                        graphql.display_url,
+                        postData.display_url,
                         registerDateTime,
-                        GetFileName(graphql.display_url),
+                        GetFileName(postData.display_url),
                         _configuration.OutputDirectory,
                         _configuration) };
                 }

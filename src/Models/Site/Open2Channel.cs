@@ -44,12 +44,12 @@ namespace PixelDL.Models.Site
                     // Parsing runs in a continuation, so Download returns before items are added;
                     // exceptions raised there never reach the catch below and set Error in the
                     // continuation itself.
-                    client.DownloadStringTaskAsync(url).ContinueWith(context =>
+                    client.DownloadStringTaskAsync(url).ContinueWith(task =>
                     {
                         try
                         {
                             var doc = new HtmlDocument();
-                            doc.LoadHtml(context.Result);
+                            doc.LoadHtml(task.Result);
                             var itemList = doc.DocumentNode.SelectNodes(@"//dl/dt").Select(CreateDownLoadItem).SelectMany(i => i);
                             foreach (var item in itemList)
                             {
@@ -102,18 +102,18 @@ namespace PixelDL.Models.Site
             {
                 images = new List<DownLoadItem>();
             }
-            var texts = node.SelectNodes(@"following-sibling::dd[1]//a/@href")
+            var links = node.SelectNodes(@"following-sibling::dd[1]//a/@href")
                             ?.Select(n => n.GetAttributeValue("href", null))
                             ?.Where(ContainTargetExtension)
                             ?.Where(n => !string.IsNullOrEmpty(n))
                             ?.Where(n => n.StartsWith("http", StringComparison.InvariantCultureIgnoreCase))
                             ?.Select(txt => new DownLoadItem(txt, registerDate, this._configuration))
                             ?.ToList();
-            if (texts == null)
+            if (links == null)
             {
-                texts = new List<DownLoadItem>();
+                links = new List<DownLoadItem>();
             }
-            images.AddRange(texts);
+            images.AddRange(links);
             return images;
         }
 
