@@ -44,10 +44,9 @@ namespace PixelDL.Presenters
                  EnumDisplayAttribute.GetDisplayNames<FileSaveActionType>().ToList();
 
             // Thread counts offered are 1 to 5. The key and the display text are the same number.
-            var items1 = Enumerable.Range(1, 5)
+            this._view.CmbThreadCount.DataSource = Enumerable.Range(1, 5)
             .Select(i => new KeyValuePair<int, string>(i, i.ToString()))
             .ToList();
-            this._view.CmbThreadCount.DataSource = items1;
 
             this._view.OtherSiteHierarchry.DataSource =
                  EnumDisplayAttribute.GetDisplayNames<DownloadSiteHierarchy>().ToList();
@@ -57,19 +56,19 @@ namespace PixelDL.Presenters
             //-----------------------
             // 初期年
             this._view.CmbStartYear.DataSource =
-                CreateNullableNumericRange(1990, DateTime.Now.Year);
+                CreateNumericRange(1990, DateTime.Now.Year);
             this._view.CmbStartMonth.DataSource =
-                CreateNullableNumericRange(1, 12);
+                CreateNumericRange(1, 12);
             this._view.CmbStartDay.DataSource =
-                CreateNullableNumericRange(1, 31);
+                CreateNumericRange(1, 31);
 
             // 終了年
             this._view.CmbEndYear.DataSource =
-                CreateNullableNumericRange(1990, DateTime.Now.Year);
+                CreateNumericRange(1990, DateTime.Now.Year);
             this._view.CmbEndMonth.DataSource =
-                CreateNullableNumericRange(1, 12);
+                CreateNumericRange(1, 12);
             this._view.CmbEndDay.DataSource =
-                CreateNullableNumericRange(1, 31);
+                CreateNumericRange(1, 31);
 
             //-----------------
             // ピクシブ向け
@@ -79,7 +78,7 @@ namespace PixelDL.Presenters
 
         }
 
-        private static List<KeyValuePair<int,string>> CreateNullableNumericRange(int start, int end)
+        private static List<KeyValuePair<int,string>> CreateNumericRange(int start, int end)
         {
           // Builds an inclusive range. For example, (1, 12) gives 12 items, 1 to 12, and (1990,
           // current year) ends at the current year. Each item's key is the number and its text is
