@@ -44,9 +44,7 @@ namespace PixelDL.Presenters
                  EnumDisplayAttribute.GetDisplayNames<FileSaveActionType>().ToList();
 
             // Thread counts offered are 1 to 5. The key and the display text are the same number.
-            this._view.CmbThreadCount.DataSource = Enumerable.Range(1, 5)
-            .Select(i => new KeyValuePair<int, string>(i, i.ToString()))
-            .ToList();
+            this._view.CmbThreadCount.DataSource = CreateNumericRange(1, 5);
 
             this._view.OtherSiteHierarchry.DataSource =
                  EnumDisplayAttribute.GetDisplayNames<DownloadSiteHierarchy>().ToList();
