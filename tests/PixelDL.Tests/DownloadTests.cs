@@ -75,16 +75,28 @@ namespace PixelDL.Tests
         [Test]
         public void StopEndsARunningDownload()
         {
-            using (var site = new AmebloAccountTop(this.CreateConfiguration()))
+            // The program ends on an unhandled exception, so the stopped list thread must raise none.
+            var unhandled = new List<object>();
+            UnhandledExceptionEventHandler record = (sender, args) => unhandled.Add(args.ExceptionObject);
+            AppDomain.CurrentDomain.UnhandledException += record;
+            try
             {
-                site.Download("https://ameblo.jp/someone");
-                Thread.Sleep(300);
-                site.StopDownload();
-                Assert.That(site.Status, Is.EqualTo(Status.Ended));
-                // The aborted list thread leaves the status as the stop set it.
-                Thread.Sleep(1000);
-                Assert.That(site.Status, Is.EqualTo(Status.Ended));
+                using (var site = new AmebloAccountTop(this.CreateConfiguration()))
+                {
+                    site.Download("https://ameblo.jp/someone");
+                    Thread.Sleep(300);
+                    site.StopDownload();
+                    Assert.That(site.Status, Is.EqualTo(Status.Ended));
+                    // The aborted list thread leaves the status as the stop set it.
+                    Thread.Sleep(1000);
+                    Assert.That(site.Status, Is.EqualTo(Status.Ended));
+                }
             }
+            finally
+            {
+                AppDomain.CurrentDomain.UnhandledException -= record;
+            }
+            Assert.That(unhandled, Is.Empty);
         }
 
         [Test]

@@ -147,6 +147,11 @@ namespace PixelDL.Models.Site
                 Logger.Error(ex);
                 this.Status = Enums.Status.Error;
             }
+            catch (Exception)
+            {
+                // A stop: the abort, which Mono's WebClient hands on wrapped in a WebException, ends
+                // the list quietly.
+            }
         }
 
         /// <summary>
