@@ -142,15 +142,15 @@ namespace PixelDL.Models.Site
                 // 対象の月をすべて読み込んだのでリストアップ終了
                 _isDownloadItemListuped = true;
             }
-            catch (Exception ex) when ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
+            catch (Exception ex)
             {
-                Logger.Error(ex);
-                this.Status = Enums.Status.Error;
-            }
-            catch (Exception)
-            {
-                // A stop: the abort, which Mono's WebClient hands on wrapped in a WebException, ends
-                // the list quietly.
+                // A stop ends the list quietly, whether its abort arrives as it is or, from Mono's
+                // WebClient, wrapped in a WebException.
+                if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
+                {
+                    Logger.Error(ex);
+                    this.Status = Enums.Status.Error;
+                }
             }
         }
 
